@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using NorvoNix.Common;
+using LorvoRia.API.Common;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -29,7 +30,7 @@ namespace NorvoNix.API
         {
 
             _config = config;
-            postUrls = NorvoNix.Common.Utils.GetStringList(_config.apiUrls, "|").ToArray();
+            postUrls = Utils.GetStringList(_config.apiUrls, "|").ToArray();
         }
         #region 属性
         /// <summary>
@@ -66,7 +67,7 @@ namespace NorvoNix.API
             XmlDocument xmlDoc = new XmlDocument();
             try
             {
-                xmlDoc.Load(NorvoNix.Common.Utils.FileMapPath("~/api/Request.xml"));
+                xmlDoc.Load(Utils.FileMapPath("~/api/Request.xml"));
                 XmlElement root = xmlDoc.DocumentElement;
                 root.SelectSingleNode("./appid").InnerText = appid;
             }
@@ -88,7 +89,7 @@ namespace NorvoNix.API
             root.SelectSingleNode("./question").InnerText = "提示问题";
             root.SelectSingleNode("./answer").InnerText = "提示答案";
             root.SelectSingleNode("./email").InnerText = email;
-            root.SelectSingleNode("./syskey").InnerText = NorvoNix.Common.Utils.MD5(username + _config.apiKey, 16);
+            root.SelectSingleNode("./syskey").InnerText = Utils.MD5(username + _config.apiKey, 16);
             root.SelectSingleNode("./action").InnerText = "reguser";
             SendPosts("reguser", xmlDoc);
         }
@@ -101,7 +102,7 @@ namespace NorvoNix.API
             XmlElement root = xmlDoc.DocumentElement;
             root.SelectSingleNode("./username").InnerText = username;
             root.SelectSingleNode("./password").InnerText = password;
-            root.SelectSingleNode("./syskey").InnerText = NorvoNix.Common.Utils.MD5(username + _config.apiKey, 16);
+            root.SelectSingleNode("./syskey").InnerText = Utils.MD5(username + _config.apiKey, 16);
             root.SelectSingleNode("./action").InnerText = "update";
             SendPosts("update", xmlDoc);
         }
@@ -116,7 +117,7 @@ namespace NorvoNix.API
             XmlElement root = xmlDoc.DocumentElement;
             root.SelectSingleNode("./username").InnerText = username;
             root.SelectSingleNode("./email").InnerText = email;
-            root.SelectSingleNode("./syskey").InnerText = NorvoNix.Common.Utils.MD5(username + _config.apiKey, 16);
+            root.SelectSingleNode("./syskey").InnerText = Utils.MD5(username + _config.apiKey, 16);
             root.SelectSingleNode("./action").InnerText = "checkname";
             SendPosts("checkname", xmlDoc);
         }
@@ -136,7 +137,7 @@ namespace NorvoNix.API
             root.SelectSingleNode("./password").InnerText = password;
             root.SelectSingleNode("./savecookie").InnerText = savecookie;
             root.SelectSingleNode("./userip").InnerText = userip;
-            root.SelectSingleNode("./syskey").InnerText = NorvoNix.Common.Utils.MD5(username + _config.apiKey, 16);
+            root.SelectSingleNode("./syskey").InnerText = Utils.MD5(username + _config.apiKey, 16);
             root.SelectSingleNode("./action").InnerText = "login";
             SendPosts("login", xmlDoc);
         }
@@ -149,6 +150,12 @@ namespace NorvoNix.API
         /// </summary>
         public void UserLogOut(string username)
         {
+            XmlDocument xmlDoc = LoadXml();
+            XmlElement root = xmlDoc.DocumentElement;
+            root.SelectSingleNode("./username").InnerText = username;
+            root.SelectSingleNode("./syskey").InnerText = Utils.MD5(username + _config.apiKey, 16);
+            root.SelectSingleNode("./action").InnerText = "logout";
+            SendPosts("logout", xmlDoc);
         }
         /// <summary>
         /// 删除用户，根据用户名称
@@ -159,7 +166,7 @@ namespace NorvoNix.API
             XmlDocument xmlDoc = LoadXml();
             XmlElement root = xmlDoc.DocumentElement;
             root.SelectSingleNode("./username").InnerText = username;
-            root.SelectSingleNode("./syskey").InnerText = NorvoNix.Common.Utils.MD5(username + _config.apiKey, 16);
+            root.SelectSingleNode("./syskey").InnerText = Utils.MD5(username + _config.apiKey, 16);
             root.SelectSingleNode("./action").InnerText = "delete";
             SendPosts("delete", xmlDoc);
         }

@@ -1,5 +1,6 @@
 using System.Xml;
 using NorvoNix.Common;
+using LorvoRia.API.Common;
 using System.Xml.Serialization;
 
 namespace NorvoNix.API

@@ -7,7 +7,6 @@ using LorvoRia.API;
 using LorvoRia.API.Common;
 using NorvoNix;
 using NorvoNix.API;
-using LorvoRia.API.Configure;
 using NorvoNix.Common;
 
 namespace NorvoNix.API

@@ -13,7 +13,6 @@ using LorvoRia.API;
 using LorvoRia.API.Common;
 using NorvoNix;
 using NorvoNix.Common;
-using LorvoRia.API.Configure;
 using NorvoNix.Data;
 using NorvoNix.Model;
 using NorvoNix.Core;
@@ -235,7 +234,7 @@ namespace NorvoNix.API
             string timespan = DateTime.Now.ToString("yyyyMMddhhmm");
             q = string.Format("{0}&t={1}", q, timespan);
             string key = AES.GetMD5Key(_config.opapiKey);
-            string enQueryString = NorvoNix.Common.Utils.UrlEncode(AES.Encrypt(q, key));
+            string enQueryString = Utils.UrlEncode(AES.Encrypt(q, key));
             string result = GetHttpRequest(string.Format("{0}?q={1}&appid={2}",
                 _config.opapiUrl, enQueryString, this._config.opapiAppid), null);
 

@@ -56,6 +56,11 @@ namespace LorvoRia.API.Common
             return ParseValue(() => { return Convert.ToBoolean(expression); }, expression);
         }
 
+        public static string ToString<T>(T expression)
+        {
+            return ParseValue(() => { return Convert.IsDBNull(expression) || expression == null ? null : expression.ToString(); }, expression);
+        }
+
         public static TResult ToType<T, TResult>(T expression)
         {
             return ParseValue(() => { return (TResult)Convert.ChangeType(expression, typeof(TResult)); }, expression);

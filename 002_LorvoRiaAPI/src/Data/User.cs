@@ -178,9 +178,9 @@ namespace LorvoRia.API.Data
                     userinfo.userpassword = dr["userpassword"].ToString();
                     userinfo.useremail = dr["useremail"].ToString();
 
-                    userinfo.lastlogin = TypeParse.ToDateTime(dr["lastlogin"]);
+                    userinfo.lastlogin = TypeParse.ToDateTime(dr["lastlogintime"]);
                     userinfo.regdate = TypeParse.ToDateTime(dr["regdate"]);
-                    userinfo.regip = dr["usericon"].ToString();
+                    userinfo.regip = dr["regip"].ToString();
                     return true;
                 }
             }
