@@ -35,17 +35,6 @@ namespace LorvoRia.API
         public int RegisterUser(string username, string password, string email)
         {
             int _uc_userid = 0;
-            //检查ucenter
-            if (null != _ucAPI)
-            {
-                int _uc_result = _ucAPI.uc_user_register(username, password, email);
-                //检查uc结果
-                if (_uc_result <= 0)
-                {
-                    return _uc_result;
-                }
-                _uc_userid = _uc_result;
-            }
             int _id_result = this.CheckUserName(username);
             if (_id_result <= 0)
             {
@@ -56,6 +45,17 @@ namespace LorvoRia.API
             if (_email_reslut <= 0)
             {
                 return _email_reslut;
+            }
+            //检查ucenter
+            if (null != _ucAPI)
+            {
+                int _uc_result = _ucAPI.uc_user_register(username, password, email);
+                //检查uc结果
+                if (_uc_result <= 0)
+                {
+                    return _uc_result;
+                }
+                _uc_userid = _uc_result;
             }
             string errstring = null;
             return User.AddUser(new UserInfo()
@@ -88,7 +88,7 @@ namespace LorvoRia.API
                     return -1;
             }
 
-            int _email_result = this.CheckUserMail(email);
+            int _email_result = null == email ? 1 : this.CheckUserMail(email);
             if (_email_result <= 0)
             {
                 return _email_result;
