@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
+using System.IO;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using System.Reflection;
 using LorvoRia.API.Common;
 using LorvoRia.API.Data;
 using LorvoRia.API.Model;
@@ -17,6 +15,11 @@ using Site = NorvoNix;
 public class DataTests
 {
     static readonly string Tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+
+    public DataTests()
+    {
+        DbHelper.ConnectionString = Http.PassportDb;
+    }
 
     static DbParameter Text(string name, string value)
     {
@@ -89,9 +92,9 @@ public class DataTests
         Assert.False(User.CheckUserPass(name, "wrong"));
         Assert.Equal(1, User.UpdatePass(name, "pw2"));
         Assert.False(User.CheckUserPass(name, "pw1"));
-        SetPasswordFormat("MD5OLD");
-        try { Assert.True(User.CheckUserPass(name, "pw2")); }
-        finally { SetPasswordFormat("MD5"); }
+        DbHelper.ExecuteNonQuery("UPDATE [Passport_user] SET userpassword16 = @password WHERE username = @username", Text("@password", Utils.MD5("old", 16)), Text("@username", name));
+        Assert.False(User.CheckUserPass(name, "old"));
+        Assert.True(CheckUserPassInMd5Old(name, "old"));
 
         Assert.Equal(1, User.UpdateMail(name, "new" + name + "@example.com"));
         Assert.Equal(1, User.UpdateUser(name, "pw3", "third" + name + "@example.com"));
@@ -113,12 +116,29 @@ public class DataTests
         Assert.False(User.CheckExistByName(name));
     }
 
-    static void SetPasswordFormat(string format)
+    // op_PasswordFormat is read from the config file: check in a domain whose config says MD5OLD
+    static bool CheckUserPassInMd5Old(string username, string password)
     {
-        NameValueCollection settings = ConfigurationManager.AppSettings;
-        FieldInfo readOnly = typeof(NameObjectCollectionBase).GetField("_readOnly", BindingFlags.NonPublic | BindingFlags.Instance);
-        readOnly.SetValue(settings, false);
-        settings["op_PasswordFormat"] = format;
+        string config = Path.Combine(Path.GetTempPath(), "md5old.dll.config");
+        File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("value=\"MD5\"", "value=\"MD5OLD\""));
+        AppDomain domain = AppDomain.CreateDomain("MD5OLD", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+        try
+        {
+            domain.SetData("args", new[] { username, password, Http.PassportDb });
+            domain.DoCallBack(CheckUserPassHere);
+            return (bool)domain.GetData("result");
+        }
+        finally
+        {
+            AppDomain.Unload(domain);
+        }
+    }
+
+    static void CheckUserPassHere()
+    {
+        string[] args = (string[])AppDomain.CurrentDomain.GetData("args");
+        DbHelper.ConnectionString = args[2];
+        AppDomain.CurrentDomain.SetData("result", User.CheckUserPass(args[0], args[1]));
     }
 
     [Fact]

@@ -12,8 +12,8 @@ public class RulesTests
         string code = uc_discuz.DiscuzAuthcodeEncode("action=test&time=1", "uckey");
         Assert.Equal("action=test&time=1", uc_discuz.DiscuzAuthcodeDecode(code, "uckey"));
         Assert.Equal("", uc_discuz.DiscuzAuthcodeDecode(code, "otherkey"));
-        char last = code[code.Length - 1];
-        Assert.Equal("", uc_discuz.DiscuzAuthcodeDecode(code.Substring(0, code.Length - 1) + (last == 'A' ? 'B' : 'A'), "uckey"));
+        char middle = code[code.Length / 2];
+        Assert.Equal("", uc_discuz.DiscuzAuthcodeDecode(code.Substring(0, code.Length / 2) + (middle == 'A' ? 'B' : 'A') + code.Substring(code.Length / 2 + 1), "uckey"));
         string expired = uc_discuz.DiscuzAuthcodeEncode("x", "uckey", DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 10);
         Assert.Equal("", uc_discuz.DiscuzAuthcodeDecode(expired, "uckey"));
         Assert.Equal("", uc_discuz.DiscuzAuthcodeDecode(null, "uckey"));
