@@ -126,8 +126,7 @@ static class Sql
     {
         const RegexOptions I = RegexOptions.IgnoreCase;
         s = Regex.Replace(s, @"\bgetdate\s*\(\s*\)", "(strftime('%Y-%m-%d %H:%M:%f','now','localtime'))", I);
-        s = Regex.Replace(s, @"@@identity\b|\bscope_identity\s*\(\s*\)", "last_insert_rowid()", I);
-        s = Regex.Replace(s, @"@@rowcount\b", "changes()", I);
+        s = Regex.Replace(s, @"@@identity\b", "last_insert_rowid()", I);
         s = Regex.Replace(s, @"\b(big)?int\s+identity\s*(\(\s*\d+\s*,\s*\d+\s*\))?(\s+not\s+null|\s+null|\s+primary\s+key(\s+(non)?clustered)?)*",
             "INTEGER PRIMARY KEY AUTOINCREMENT", I);
         // SQL Server matches parameter names without regard to case; SQLite does not.
@@ -165,7 +164,7 @@ class Session
     // Token and status values from MS-TDS.
     const byte ColMetadata = 0x81, Row = 0xD1, Error = 0xAA, EnvChange = 0xE3, LoginAck = 0xAD, ReturnStatus = 0x79;
     const byte Done = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
-    const ushort DoneMore = 0x1, DoneError = 0x2, DoneCount = 0x10, DoneAttn = 0x20;
+    const ushort DoneMore = 0x1, DoneError = 0x2, DoneCount = 0x10;
     const ushort CmdSelect = 0xC1, CmdInsert = 0xC3;
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // Latin1_General, CP1252, case-insensitive
     static readonly Encoding Latin1 = Encoding.Latin1; // single-byte data in code page 1252 (Latin1 is close enough)
@@ -205,7 +204,6 @@ class Session
                     case 0x01: Batch(msg); break;
                     case 0x03: Rpc(msg); break;
                     case 0x0E: TransactionManager(msg); break;
-                    case 0x06: WriteDone(Done, DoneAttn, 0, 0); break; // attention: we are never busy, just acknowledge
                     default: WriteError($"TDS packet type {type} is not supported by this stand-in"); WriteDone(Done, DoneError, 0, 0); break;
                 }
                 Send();
@@ -344,23 +342,6 @@ class Session
     {
         byte type = m[p++];
         int at = p;
-        int size = type switch { 0x1F => 0, 0x30 or 0x32 => 1, 0x34 => 2, 0x38 or 0x3B => 4, 0x7F or 0x3E or 0x3D => 8, _ => -1 };
-        if (size >= 0) // fixed-length types
-        {
-            p += size;
-            return type switch
-            {
-                0x30 => (long)m[at],                          // TINYINT
-                0x32 => m[at] != 0 ? 1L : 0L,                 // BIT
-                0x34 => (long)BitConverter.ToInt16(m, at),    // SMALLINT
-                0x38 => (long)BitConverter.ToInt32(m, at),    // INT
-                0x7F => BitConverter.ToInt64(m, at),          // BIGINT
-                0x3B => (double)BitConverter.ToSingle(m, at), // REAL
-                0x3E => BitConverter.ToDouble(m, at),         // FLOAT
-                0x3D => ToDateTime(m, at),                    // DATETIME
-                _ => DBNull.Value,                            // NULL
-            };
-        }
         if (type is 0x26 or 0x68 or 0x6D or 0x6F or 0x24) // INTN, BITN, FLTN, DATETIMN, GUID: max length byte
         {
             p++;
@@ -372,15 +353,15 @@ class Session
                 0x26 => len switch { 1 => (long)m[at], 2 => BitConverter.ToInt16(m, at), 4 => BitConverter.ToInt32(m, at), _ => BitConverter.ToInt64(m, at) },
                 0x68 => m[at] != 0 ? 1L : 0L,
                 0x6D => len == 4 ? BitConverter.ToSingle(m, at) : BitConverter.ToDouble(m, at),
-                0x6F => len == 8 ? ToDateTime(m, at) : new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(m, at)).AddMinutes(BitConverter.ToUInt16(m, at + 2)),
+                0x6F => ToDateTime(m, at),
                 _ => new Guid(m.AsSpan(at, 16)),
             };
         }
-        if (type is 0xE7 or 0xEF or 0xA7 or 0xAF) // NVARCHAR, NCHAR, VARCHAR, CHAR: USHORT max length + collation
+        if (type is 0xE7 or 0xA7 or 0xAF) // NVARCHAR, VARCHAR, CHAR: USHORT max length + collation
         {
             int max = BitConverter.ToUInt16(m, p);
             p += 2 + 5;
-            var enc = type is 0xE7 or 0xEF ? Encoding.Unicode : Latin1;
+            var enc = type == 0xE7 ? Encoding.Unicode : Latin1;
             if (max == 0xFFFF) // PLP: total length, then chunks until a zero-length one
             {
                 if (BitConverter.ToUInt64(m, p) == ulong.MaxValue) { p += 8; return DBNull.Value; }
@@ -395,13 +376,13 @@ class Session
             p += n;
             return enc.GetString(m, p - n, n);
         }
-        if (type is 0x63 or 0x23) // NTEXT, TEXT: LONG max length + collation, LONG length
+        if (type == 0x63) // NTEXT: LONG max length + collation, LONG length
         {
             p += 4 + 5;
             int n = BitConverter.ToInt32(m, p); p += 4;
             if (n == -1) return DBNull.Value;
             p += n;
-            return (type == 0x63 ? Encoding.Unicode : Latin1).GetString(m, p - n, n);
+            return Encoding.Unicode.GetString(m, p - n, n);
         }
         throw new NotSupportedException($"parameter type 0x{type:X2} is not supported by this stand-in");
     }
