@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text;
 using System.Web;
 using System.Collections.Generic;
@@ -91,11 +90,7 @@ namespace LorvoRia.API.Common
         /// <returns></returns>
         public static string FileMapPath(string path)
         {
-            if (HttpContext.Current != null)
-            {
-                return HttpContext.Current.Server.MapPath(path);
-            }
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.TrimStart('~', '/'));
+            return HttpContext.Current.Server.MapPath(path);
         }
 
         /// <summary>
