@@ -341,12 +341,11 @@ class Session
     static object ReadValue(byte[] m, ref int p)
     {
         byte type = m[p++];
-        int at = p;
         if (type is 0x26 or 0x68 or 0x6D or 0x6F or 0x24) // INTN, BITN, FLTN, DATETIMN, GUID: max length byte
         {
             p++;
             int len = m[p++];
-            at = p; p += len;
+            int at = p; p += len;
             if (len == 0) return DBNull.Value;
             return type switch
             {
