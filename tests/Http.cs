@@ -76,6 +76,15 @@ static class Http
         return OnDb(db, () => DbHelper.ExecuteScalar(sql, DbHelper.MakeInParam("@value", System.Data.DbType.Int64, 50, value)));
     }
 
+    // what ./start.sh sends each site's APIResponse page: under Mono the next few answers that end inside a catch
+    // are wrong after a start, and again after a request whose call to another site failed (see README)
+    public static void WarmUp()
+    {
+        foreach (string app in new[] { "app1", "app2" })
+            for (int i = 0; i < 20; i++)
+                Request(app + "/api/APIResponse.aspx", "<Request><appid/><syskey>0000000000000000</syskey><action>checkname</action><username>warmup</username></Request>");
+    }
+
     // changes one setting of a running site's api/api.config for the time of f
     public static void WithSetting(string app, string key, string value, Action f)
     {

@@ -79,6 +79,8 @@ public class WebTests
         SiteUser("passport", name, "pw");
         Http.Call("app1", "APIRequest.DeleteUser", "userid", SiteUser("app1", name, "pw").ToString());
         Assert.Null(Http.Scalar("passport", "SELECT userid FROM ob_user WHERE username = @value", name));
+        Http.WithSetting("app1", "apiurls", "http://127.0.0.1:1/api/APIResponse.aspx", () => Assert.Contains("错误提示", Http.Call("app1", "APIRequest.UserLogOut", "username", name)));
+        Http.WarmUp();
     }
 
     static int Logs(int appid, string getdata)
@@ -93,12 +95,12 @@ public class WebTests
     public void OpAPINewWorksThroughThePassport(string app, string siteDb, string other, int otherId)
     {
         string name = NewName("o"), email = name + "@example.com", user = "SELECT userpassword FROM [Passport_user] WHERE username = @value";
-        Assert.StartsWith("1\n", Http.Call(app, "opAPINew.RegisterUser", "username", name, "password", "pw1", "email", email));
-        Assert.Equal(Utils.MD5("pw1"), Http.Scalar("passport", user, name));
-        Assert.Equal(1, Logs(otherId, "action=reguser&username=" + name + "&password=pw1&email=" + Utils.UrlEncode(email)));
+        Assert.StartsWith("1\n", Http.Call(app, "opAPINew.RegisterUser", "username", name, "password", "p&w+1", "email", email));
+        Assert.Equal(Utils.MD5("p&w+1"), Http.Scalar("passport", user, name));
+        Assert.Equal(1, Logs(otherId, "action=reguser&username=" + name + "&password=" + Utils.UrlEncode("p&w+1") + "&email=" + Utils.UrlEncode(email)));
         Assert.Equal("-3\nmsg=用户名已经存在", Http.Call(app, "opAPINew.CheckRegister", "username", name, "mail", "free" + email));
 
-        string login = Http.Call(app, "opAPINew.UserLogin", "username", name, "password", "pw1");
+        string login = Http.Call(app, "opAPINew.UserLogin", "username", name, "password", "p&w+1");
         Assert.StartsWith("userid=" + name + "&email=" + email + "$$<script", login);
         Assert.Contains("src=\"http://127.0.0.1:8080/" + other + "/api/PassportBridgeHandler.ashx?q=", login);
         Assert.DoesNotContain("/" + app + "/", login);
@@ -131,12 +133,14 @@ public class WebTests
     public void PassportBridgeHandlerLogsInOutAndReplaysTheAppLog()
     {
         string name = NewName("b"), added = NewName("a"), gone = NewName("g");
-        SiteUser("app1", name, "pw");
+        SiteUser("app1", name, "p&w");
         SiteUser("app1", gone, "pw");
-        Http.Call("app2", "opAPINew.RegisterUser", "username", name, "password", "pw", "email", name + "@example.com");
+        Http.Call("app2", "opAPINew.RegisterUser", "username", name, "password", "p&w", "email", name + "@example.com");
         Func<string, string> src = scripts => Regex.Match(scripts, "src=\"([^\"]*/app1/[^\"]*)\"").Groups[1].Value;
-        Assert.Contains("username=" + name, Http.Request(src(Http.Call("app2", "opAPINew.UserLogin", "username", name, "password", "pw"))).Login("app1"));
+        Assert.Contains("username=" + name, Http.Request(src(Http.Call("app2", "opAPINew.UserLogin", "username", name, "password", "p&w"))).Login("app1"));
         Assert.Null(Http.Request(src(Http.Call("app2", "opAPINew.UserLogOut", "username", name))).Login("app1"));
+        string old = Uri.EscapeDataString(AES.Encrypt("action=checklogin&username=" + name + "&password=p%26w&t=" + DateTime.Now.AddHours(-1).ToString("yyyyMMddHHmm"), AES.GetMD5Key("app1key")));
+        Assert.DoesNotContain("userlogin", Http.Request("app1/api/PassportBridgeHandler.ashx?q=" + old).SetCookie ?? "");
 
         Http.OnDb("passport", () => new[] { "action=reguser&username=" + added + "&password=pw1&email=e", "action=updateuserpwd&username=" + added + "&password=pw2", "action=deleteuser&username=" + gone }
             .Select(q => App.AddAppLog(new LogInfo { GetData = q, PostData = "", AppId = 1, TimeSpan = "1" })).Sum());
@@ -162,9 +166,11 @@ public class WebTests
     public void PassportHandlerServesKnownAppsOnly()
     {
         string name = NewName("p");
-        Func<string, string, string> ask = (appid, q) => Http.Request("passport/api/PassportHandler.ashx?appid=" + appid + "&q=" + Uri.EscapeDataString(AES.Encrypt(q + "&t=1", AES.GetMD5Key("app1key")))).Body;
+        Func<string, string, string> ask = (appid, q) => Http.Request("passport/api/PassportHandler.ashx?appid=" + appid + "&q=" + Uri.EscapeDataString(AES.Encrypt(q + "&t=" + DateTime.Now.ToString("yyyyMMddHHmm"), AES.GetMD5Key("app1key")))).Body;
         Assert.Equal("1", ask("1", "action=reguser&username=" + name + "&password=pw&email=" + name + "@example.com"));
         Assert.Equal("-3", ask("1", "action=checkusername&username=" + name));
+        string old = Uri.EscapeDataString(AES.Encrypt("action=checkusername&username=" + name + "&t=" + DateTime.Now.AddHours(-1).ToString("yyyyMMddHHmm"), AES.GetMD5Key("app1key")));
+        Assert.Equal("", Http.Request("passport/api/PassportHandler.ashx?appid=1&q=" + old).Body);
         Assert.Equal("-6", ask("1", "action=checkusermail&email=" + name + "@example.com"));
         Assert.Equal("1", ask("1", "action=checkusermail&email=free" + name + "@example.com"));
         Assert.Equal("", ask("9", "action=checkusername&username=" + name));

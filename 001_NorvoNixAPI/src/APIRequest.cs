@@ -213,16 +213,16 @@ namespace NorvoNix.API
             request.Method = "POST";
             request.ContentType = "text/xml";
             request.ContentLength = data.Length;
-            Stream stream = request.GetRequestStream();
-            stream.Write(data, 0, data.Length);
-            stream.Close();
             try
             {
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.Default);
+                Stream stream = request.GetRequestStream();
+                stream.Write(data, 0, data.Length);
+                stream.Close();
                 XmlDocument responseXML = new XmlDocument();
                 responseXML.XmlResolver = null;
-                responseXML.LoadXml(sr.ReadToEnd());
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.Default))
+                    responseXML.LoadXml(sr.ReadToEnd());
                 XmlElement root = responseXML.DocumentElement;
                 string status = root.SelectSingleNode("./status").InnerText;
                 if (status == "0")

@@ -35,6 +35,7 @@ namespace NorvoNix.API
                     _timespan = queryParams["t"];
                     queryParams.Remove("t");//先把时间戳参数剔除一遍，做数据验证
                     _querystring = queryParams.ToString();
+                    if (!Utils.CheckTimeSpan(_timespan)) return;//过期的请求不再处理
 
                     //动作
                     string action = queryParams["action"];

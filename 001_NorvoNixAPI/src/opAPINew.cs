@@ -72,7 +72,7 @@ namespace NorvoNix.API
         /// <returns></returns>
         public int CheckRegister(string username, string mail, out string msg)
         {
-            string q = string.Format("action=checkregister&username={0}&email={1}", username, mail);
+            string q = string.Format("action=checkregister&username={0}&email={1}", Utils.UrlEncode(username), Utils.UrlEncode(mail));
             string result = GetReturnText(q);
             msg = GetErrorMessage(result);
             return TypeParse.ToInt(result);
@@ -88,7 +88,7 @@ namespace NorvoNix.API
         /// <returns></returns>
         public int RegisterUser(string username, string password, string email, out string msg)
         {
-            string q = string.Format("action=reguser&username={0}&email={1}&password={2}", username, email, password);
+            string q = string.Format("action=reguser&username={0}&email={1}&password={2}", Utils.UrlEncode(username), Utils.UrlEncode(email), Utils.UrlEncode(password));
             string result = GetReturnText(q);
             msg = GetErrorMessage(result);
             return TypeParse.ToInt(result);
@@ -101,7 +101,7 @@ namespace NorvoNix.API
         /// <returns></returns>
         public string UserLogin(string username, string password)
         {
-            string q = string.Format("action=checklogin&username={0}&password={1}", username, password);
+            string q = string.Format("action=checklogin&username={0}&password={1}", Utils.UrlEncode(username), Utils.UrlEncode(password));
 
             string result = GetReturnText(q);
 
@@ -114,7 +114,7 @@ namespace NorvoNix.API
         /// <returns>返回COOKIE</returns>
         public string UserLogOut(string username)
         {
-            string q = string.Format("action=checklogout&username={0}&password=", username);
+            string q = string.Format("action=checklogout&username={0}&password=", Utils.UrlEncode(username));
             string result = GetReturnText(q);
 
             return result;
@@ -127,7 +127,7 @@ namespace NorvoNix.API
         /// <returns></returns>
         public int UpdatePass(string username, string password)
         {
-            string q = string.Format("action=updateuserpwd&username={0}&password={1}", username, password);
+            string q = string.Format("action=updateuserpwd&username={0}&password={1}", Utils.UrlEncode(username), Utils.UrlEncode(password));
 
             string result = GetReturnText(q);
             int val = TypeParse.ToInt(result);
@@ -152,7 +152,7 @@ namespace NorvoNix.API
         /// <returns></returns>
         public int DeleteUser(string username)
         {
-            string q = string.Format("action=deleteuser&username={0}", username);
+            string q = string.Format("action=deleteuser&username={0}", Utils.UrlEncode(username));
             string result = GetReturnText(q);
             int val = TypeParse.ToInt(result);
             return val;
@@ -231,7 +231,7 @@ namespace NorvoNix.API
         private string GetReturnTextByWeb(string q)
         {
 
-            string timespan = DateTime.Now.ToString("yyyyMMddhhmm");
+            string timespan = DateTime.Now.ToString("yyyyMMddHHmm");
             q = string.Format("{0}&t={1}", q, timespan);
             string key = AES.GetMD5Key(_config.opapiKey);
             string enQueryString = Utils.UrlEncode(AES.Encrypt(q, key));
@@ -333,13 +333,16 @@ namespace NorvoNix.API
                     text = streamReader.ReadToEnd();
                     streamReader.Close();
                 }
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
                 if (httpWebResponse != null)
                 {
                     httpWebResponse.Close();
                 }
-            }
-            catch (Exception)
-            {
             }
             return text;
 

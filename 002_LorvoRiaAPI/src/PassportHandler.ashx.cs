@@ -22,6 +22,7 @@ namespace LorvoRia.API
             //解析Q，用应用的KEY解密
             string decrypted = AES.Decrypt(context.Request.QueryString["q"], AES.GetMD5Key(app.AppKey));
             NameValueCollection queryParams = HttpUtility.ParseQueryString(decrypted);
+            if (!Utils.CheckTimeSpan(queryParams["t"])) return;//过期的请求不再处理
             opAPI op = new opAPI(appid, app.AppKey);
             string result = null;
             switch (queryParams["action"])

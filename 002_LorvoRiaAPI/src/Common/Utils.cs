@@ -112,5 +112,17 @@ namespace LorvoRia.API.Common
             }
             return sbu.ToString();
         }
+
+        /// <summary>
+        /// 时间戳(yyyyMMddHHmm)是否在5分钟之内, 防止请求被重复提交
+        /// </summary>
+        /// <param name="timespan">时间戳</param>
+        /// <returns></returns>
+        public static bool CheckTimeSpan(string timespan)
+        {
+            DateTime time;
+            return DateTime.TryParseExact(timespan, "yyyyMMddHHmm", null, System.Globalization.DateTimeStyles.None, out time)
+                && Math.Abs((DateTime.Now - time).TotalMinutes) <= 5;
+        }
     }
 }
