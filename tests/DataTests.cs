@@ -47,6 +47,21 @@ public class DataTests
         Exception e = Assert.ThrowsAny<Exception>(() => DbHelper.ExecuteSqlTran(failing));
         Assert.Contains("no_such_table", e.Message);
         Assert.Equal(0, PendingLogs(902));
+
+        using (DbConnection conn = DbHelper.Factory.CreateConnection())
+        {
+            conn.ConnectionString = DbHelper.ConnectionString;
+            conn.Open();
+            using (DbTransaction trans = conn.BeginTransaction())
+            {
+                DbHelper.ExecuteNonQuery(trans, "INSERT INTO [Passport_applog] (getdata,appid) VALUES ('tran4', 906)", CommandType.Text);
+                using (IDataReader dr = DbHelper.ExecuteReader(DbHelper.ConnectionString, trans, "SELECT getdata FROM [Passport_applog] WHERE appid = 906", CommandType.Text))
+                    Assert.True(dr.Read());
+                Assert.Equal(1, TypeParse.ToInt(DbHelper.ExecuteScalar(DbHelper.ConnectionString, trans, "SELECT COUNT(*) FROM [Passport_applog] WHERE appid = 906", CommandType.Text)));
+                trans.Rollback();
+            }
+        }
+        Assert.Equal(0, PendingLogs(906));
     }
 
     [Fact]
@@ -108,6 +123,9 @@ public class DataTests
         Assert.Equal(new Guid(userid), info.userid);
         Assert.Equal("127.0.0.1", info.regip);
         Assert.True((DateTime.Now - info.lastlogin).TotalMinutes < 5);
+        DbHelper.ExecuteNonQuery("UPDATE [Passport_user] SET lastlogintime = @time WHERE username = @username", DbHelper.MakeInParam("@time", DbType.Currency, 0, DBNull.Value), Text("@username", name));
+        Assert.True(User.CheckLogined(name, "random" + Tag, out info));
+        Assert.Equal(DateTime.MinValue, info.lastlogin);
 
         Assert.Equal(1, User.RenameUserName(name, "r" + name));
         Assert.Equal(1, User.DeleteUser("r" + name));

@@ -31,14 +31,16 @@ public class RulesTests
     }
 
     [Fact]
-    public void NoSortHashTableKeepsInsertionOrderThroughRemove()
+    public void NoSortHashTableKeepsInsertionOrderThroughRemoveAndIndexer()
     {
         NoSortHashTable table = new NoSortHashTable();
         table.Add("c", 1);
         table.Add("a", 2);
         table.Add("b", 3);
         table.Remove("a");
-        Assert.Equal(new object[] { "c", "b" }, table.Keys.Cast<object>().ToArray());
+        table["d"] = 4;
+        table["c"] = 5;
+        Assert.Equal(new object[] { "c", "b", "d" }, table.Keys.Cast<object>().ToArray());
     }
 
     [Fact]

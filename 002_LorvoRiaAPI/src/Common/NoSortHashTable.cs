@@ -9,6 +9,19 @@ namespace LorvoRia.API.Common
             list.Add(key);
         }
 
+        public override object this[object key]
+        {
+            get
+            {
+                return base[key];
+            }
+            set
+            {
+                if (!base.ContainsKey(key)) list.Add(key);
+                base[key] = value;
+            }
+        }
+
         public override void Clear()
         {
             base.Clear();

@@ -40,42 +40,30 @@ namespace LorvoRia.API.Common
 
         public static void SetAppSetting(string key, string value)
         {
-            try
-            {
-                //更新，读取操作不需要写文件
-                ConfigurationManager.AppSettings[key] = value;
+            //更新，读取操作不需要写文件
+            ConfigurationManager.AppSettings[key] = value;
 
-                // 打开 Web.config 文件
-                System.Configuration.Configuration config = System.Web.Configuration.WebConfigurationManager.OpenWebConfiguration("~");
-                AppSettingsSection appSection = (AppSettingsSection)config.GetSection("appSettings");
-                appSection.Settings[key].Value = value;
-                config.Save();
-            }
-            catch
-            {
-            }
+            // 打开 Web.config 文件
+            System.Configuration.Configuration config = System.Web.Configuration.WebConfigurationManager.OpenWebConfiguration("~");
+            AppSettingsSection appSection = (AppSettingsSection)config.GetSection("appSettings");
+            appSection.Settings[key].Value = value;
+            config.Save();
         }
 
         public static void SetConnectionStringValue(string key, string value)
         {
-            try
-            {
-                // 打开 Web.config 文件
+            // 打开 Web.config 文件
 
-                System.Configuration.Configuration config = System.Web.Configuration.WebConfigurationManager.OpenWebConfiguration("~");
-                int connCount = ConfigurationManager.ConnectionStrings.Count;
+            System.Configuration.Configuration config = System.Web.Configuration.WebConfigurationManager.OpenWebConfiguration("~");
+            int connCount = ConfigurationManager.ConnectionStrings.Count;
 
-                string name = key;
-                ConnectionStringSettings newcs = new ConnectionStringSettings(key, value);
-                ConnectionStringsSection connectionStrings = config.ConnectionStrings;
-                if (connectionStrings.ConnectionStrings[key] != null)
-                    connectionStrings.ConnectionStrings.Remove(key);
-                connectionStrings.ConnectionStrings.Add(newcs);
-                config.Save(ConfigurationSaveMode.Modified);
-            }
-            catch (Exception ex)
-            {
-            }
+            string name = key;
+            ConnectionStringSettings newcs = new ConnectionStringSettings(key, value);
+            ConnectionStringsSection connectionStrings = config.ConnectionStrings;
+            if (connectionStrings.ConnectionStrings[key] != null)
+                connectionStrings.ConnectionStrings.Remove(key);
+            connectionStrings.ConnectionStrings.Add(newcs);
+            config.Save(ConfigurationSaveMode.Modified);
         }
 
     }

@@ -34,7 +34,7 @@ namespace LorvoRia.API.Data
             if (conn.State != ConnectionState.Open)
                 conn.Open();
 
-            cmd.Connection = conn;
+            cmd.Connection = trans == null ? conn : trans.Connection;
             cmd.CommandText = cmdText;
 
             if (trans != null)
@@ -54,7 +54,7 @@ namespace LorvoRia.API.Data
 
                     if (parm.DbType == DbType.DateTime)
                     {
-                        if (parm.Value == null || (DateTime)(parm.Value) == DateTime.MinValue)
+                        if (parm.Value == null || parm.Value is DateTime && (DateTime)(parm.Value) == DateTime.MinValue)
                             parm.Value = DateTime.Now;
                     }
 
@@ -505,13 +505,19 @@ namespace LorvoRia.API.Data
                 try
                 {
                     PrepareCommand(cmd, connection, trans, commandText, commandType, cmdParms);
-                    System.Data.Common.DbDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                    System.Data.Common.DbDataReader reader = cmd.ExecuteReader(trans == null ? CommandBehavior.CloseConnection : CommandBehavior.Default);
+                    if (trans != null) connection.Close();
                     return reader;
                 }
                 catch (System.Data.Common.DbException e)
                 {
                     connection.Close();
                     throw new Exception(e.Message);
+                }
+                catch
+                {
+                    connection.Close();
+                    throw;
                 }
             }
         }
