@@ -231,7 +231,7 @@ namespace NorvoNix.API
         private string GetReturnTextByWeb(string q)
         {
 
-            string timespan = DateTime.Now.ToString("yyyyMMddHHmm");
+            string timespan = Utils.GetTimeSpan();
             q = string.Format("{0}&t={1}", q, timespan);
             string key = AES.GetMD5Key(_config.opapiKey);
             string enQueryString = Utils.UrlEncode(AES.Encrypt(q, key));

@@ -28,7 +28,7 @@ namespace LorvoRia.API
                 {
                     _ToDoAction = "checklogout";
                 }
-                string _appKeyString = string.Format("action={0}&username={1}&password={2}&t={3}", _ToDoAction, Utils.UrlEncode(username), Utils.UrlEncode(password), DateTime.Now.ToString("yyyyMMddHHmm"));
+                string _appKeyString = string.Format("action={0}&username={1}&password={2}&t={3}", _ToDoAction, Utils.UrlEncode(username), Utils.UrlEncode(password), Utils.GetTimeSpan());
                 string _appKey = Utils.UrlEncode(AES.Encrypt(_appKeyString, AES.GetMD5Key(ai.AppKey)));
                 string _jsCode = string.Format("<script language=\"javascript\" src=\"{0}api/{1}?q={2}&t={3}\"></script>", ai.AppUrl, ai.AppUrlPath, _appKey, DateTime.Now.Ticks);
                 JsCodeList.Add(_jsCode);

@@ -9,6 +9,7 @@ namespace LorvoRia.API.Common
     public class Utils
     {
         private const string RandomChars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
+        private const string TimeSpanFormat = "yyyyMMddHHmm";
 
         /// <summary>
         /// MD5加密, 32位小写
@@ -114,14 +115,23 @@ namespace LorvoRia.API.Common
         }
 
         /// <summary>
-        /// 时间戳(yyyyMMddHHmm)是否在5分钟之内, 防止请求被重复提交
+        /// 当前时间戳, 格式yyyyMMddHHmm
+        /// </summary>
+        /// <returns></returns>
+        public static string GetTimeSpan()
+        {
+            return DateTime.Now.ToString(TimeSpanFormat);
+        }
+
+        /// <summary>
+        /// 时间戳是否在5分钟之内, 防止请求被重复提交
         /// </summary>
         /// <param name="timespan">时间戳</param>
         /// <returns></returns>
         public static bool CheckTimeSpan(string timespan)
         {
             DateTime time;
-            return DateTime.TryParseExact(timespan, "yyyyMMddHHmm", null, System.Globalization.DateTimeStyles.None, out time)
+            return DateTime.TryParseExact(timespan, TimeSpanFormat, null, System.Globalization.DateTimeStyles.None, out time)
                 && Math.Abs((DateTime.Now - time).TotalMinutes) <= 5;
         }
     }
