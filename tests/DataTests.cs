@@ -23,13 +23,13 @@ public class DataTests
 
     static DbParameter Text(string name, string value)
     {
-        return DbHelper.MakeInParam(name, DbType.Int64, 50, value);
+        return DbHelper.MakeInParam(name, (DbType)SqlDbType.NVarChar, 50, value);
     }
 
     static int PendingLogs(int appid)
     {
         return TypeParse.ToInt(DbHelper.ExecuteScalar("SELECT COUNT(*) FROM [Passport_applog] WHERE appid = @appid AND appstate = 0",
-            DbHelper.MakeInParam("@appid", DbType.Double, 0, appid)));
+            DbHelper.MakeInParam("@appid", (DbType)SqlDbType.Int, 0, appid)));
     }
 
     [Fact]
@@ -77,7 +77,7 @@ public class DataTests
         Assert.Equal(1, DbHelper.ExecuteSql("UPDATE [Passport_applog] SET postdata = @content WHERE pkid = " + id, "posted"));
         Assert.Equal(2, DbHelper.ExecuteNonQuery("UPDATE [Passport_applog] SET appstate = appstate + 1 WHERE appid = 903"));
 
-        using (IDataReader dr = DbHelper.ExecuteReader("SELECT getdata,postdata,appstate FROM [Passport_applog] WHERE pkid = @pkid", DbHelper.MakeInParam("@pkid", DbType.Double, 0, id)))
+        using (IDataReader dr = DbHelper.ExecuteReader("SELECT getdata,postdata,appstate FROM [Passport_applog] WHERE pkid = @pkid", DbHelper.MakeInParam("@pkid", (DbType)SqlDbType.Int, 0, id)))
         {
             Assert.True(dr.Read());
             Assert.Equal("write" + Tag, dr["getdata"]);
@@ -123,7 +123,7 @@ public class DataTests
         Assert.Equal(new Guid(userid), info.userid);
         Assert.Equal("127.0.0.1", info.regip);
         Assert.True((DateTime.Now - info.lastlogin).TotalMinutes < 5);
-        DbHelper.ExecuteNonQuery("UPDATE [Passport_user] SET lastlogintime = @time WHERE username = @username", DbHelper.MakeInParam("@time", DbType.Currency, 0, DBNull.Value), Text("@username", name));
+        DbHelper.ExecuteNonQuery("UPDATE [Passport_user] SET lastlogintime = @time WHERE username = @username", DbHelper.MakeInParam("@time", (DbType)SqlDbType.DateTime, 0, DBNull.Value), Text("@username", name));
         Assert.True(User.CheckLogined(name, "random" + Tag, out info));
         Assert.Equal(DateTime.MinValue, info.lastlogin);
 

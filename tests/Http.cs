@@ -73,7 +73,7 @@ static class Http
 
     public static object Scalar(string db, string sql, string value)
     {
-        return OnDb(db, () => DbHelper.ExecuteScalar(sql, DbHelper.MakeInParam("@value", System.Data.DbType.Int64, 50, value)));
+        return OnDb(db, () => DbHelper.ExecuteScalar(sql, DbHelper.MakeInParam("@value", (System.Data.DbType)System.Data.SqlDbType.NVarChar, 50, value)));
     }
 
     // what ./start.sh sends each site's APIResponse page: under Mono the next few answers that end inside a catch

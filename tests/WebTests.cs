@@ -86,7 +86,7 @@ public class WebTests
     static int Logs(int appid, string getdata)
     {
         return TypeParse.ToInt(Http.OnDb("passport", () => DbHelper.ExecuteScalar("SELECT COUNT(*) FROM [Passport_applog] WHERE appid = @appid AND getdata = @getdata",
-            DbHelper.MakeInParam("@appid", DbType.Double, 0, appid), DbHelper.MakeInParam("@getdata", DbType.Int64, 200, getdata))));
+            DbHelper.MakeInParam("@appid", (DbType)SqlDbType.Int, 0, appid), DbHelper.MakeInParam("@getdata", (DbType)SqlDbType.NVarChar, 200, getdata))));
     }
 
     [Theory]

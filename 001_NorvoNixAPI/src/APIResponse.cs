@@ -114,9 +114,9 @@ namespace NorvoNix.API
             {
                 string sql = "UPDATE ob_user SET password = @password,randompassword=@randompassword WHERE username =@username ";
                 DbParameter[] parms = {
-                DbHelper.MakeInParam("@password",DbType.Boolean,32,Utils.MD5(password)),
-                DbHelper.MakeInParam("@randompassword",DbType.Boolean,32,Utils.GetRandomString(32)),
-                DbHelper.MakeInParam("@username",DbType.Int64,50,username)
+                DbHelper.MakeInParam("@password",(DbType)SqlDbType.Char,32,Utils.MD5(password)),
+                DbHelper.MakeInParam("@randompassword",(DbType)SqlDbType.Char,32,Utils.GetRandomString(32)),
+                DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,username)
                                      };
                 DbHelper.ExecuteNonQuery(sql, parms);
                 OutPutXml("0", "修改密码成功！");
@@ -169,7 +169,7 @@ namespace NorvoNix.API
                 {
                     string sql = "UPDATE ob_user SET domain = userid  WHERE username = @username";
                     DbParameter[] parms = {
-                        DbHelper.MakeInParam("@username",DbType.Int64,50,user.username)
+                        DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,user.username)
                     };
                     DbHelper.ExecuteNonQuery(sql, parms);
                     OutPutXml("0", "注册成功！");
@@ -218,10 +218,10 @@ namespace NorvoNix.API
                 string randomPassword = Utils.GetRandomString(32);
                 string sql = "UPDATE ob_user SET LoginTimes = LoginTimes + 1 ,LastLoginTime = @LastLoginTime ,LastLoginIP = @LastLoginIP,randompassword = @randomPassword WHERE username = @username";
                 DbParameter[] parms = {
-                        DbHelper.MakeInParam("@randompassword",DbType.Boolean,32,randomPassword),
-                        DbHelper.MakeInParam("@LastLoginIP",DbType.AnsiStringFixedLength,15,RequestUtils.GetIp()),
-                        DbHelper.MakeInParam("@LastLoginTime",DbType.Currency,0,DateTime.Now),
-                        DbHelper.MakeInParam("@username",DbType.Int64,50,username)
+                        DbHelper.MakeInParam("@randompassword",(DbType)SqlDbType.Char,32,randomPassword),
+                        DbHelper.MakeInParam("@LastLoginIP",(DbType)SqlDbType.VarChar,15,RequestUtils.GetIp()),
+                        DbHelper.MakeInParam("@LastLoginTime",(DbType)SqlDbType.DateTime,0,DateTime.Now),
+                        DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,username)
                                      };
                 DbHelper.ExecuteNonQuery(sql, CommandType.Text, parms);
                 Users.SaveCookie(id.ToString(), username, randomPassword, savecookie, null);

@@ -370,10 +370,10 @@ namespace NorvoNix.API
                 string randomPassword = Utils.GetRandomString(32);
                 string sql = "UPDATE ob_user SET LoginTimes = LoginTimes + 1 ,LastLoginTime = @LastLoginTime ,LastLoginIP = @LastLoginIP,randompassword = @randomPassword WHERE username = @username";
                 DbParameter[] parms = {
-                        DbHelper.MakeInParam("@randompassword",DbType.Boolean,32,randomPassword),
-                        DbHelper.MakeInParam("@LastLoginIP",DbType.AnsiStringFixedLength,15,RequestUtils.GetIp()),
-                        DbHelper.MakeInParam("@LastLoginTime",DbType.Currency,0,DateTime.Now),
-                        DbHelper.MakeInParam("@username",DbType.Int64,50,username)
+                        DbHelper.MakeInParam("@randompassword",(DbType)SqlDbType.Char,32,randomPassword),
+                        DbHelper.MakeInParam("@LastLoginIP",(DbType)SqlDbType.VarChar,15,RequestUtils.GetIp()),
+                        DbHelper.MakeInParam("@LastLoginTime",(DbType)SqlDbType.DateTime,0,DateTime.Now),
+                        DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,username)
                                      };
                 DbHelper.ExecuteNonQuery(sql, CommandType.Text, parms);
                 NorvoNix.Core.Users.SaveCookie(id.ToString(), username, randomPassword, cookiedate, null);
@@ -391,9 +391,9 @@ namespace NorvoNix.API
 
                 string sql = "UPDATE ob_user SET LoginTimes = LoginTimes + 1 ,LastLoginTime = @LastLoginTime ,LastLoginIP = @LastLoginIP WHERE username = @username";
                 DbParameter[] parms = {
-                        DbHelper.MakeInParam("@LastLoginIP",DbType.AnsiStringFixedLength,15,RequestUtils.GetIp()),
-                        DbHelper.MakeInParam("@LastLoginTime",DbType.Currency,0,DateTime.Now),
-                        DbHelper.MakeInParam("@username",DbType.Int64,50,username)
+                        DbHelper.MakeInParam("@LastLoginIP",(DbType)SqlDbType.VarChar,15,RequestUtils.GetIp()),
+                        DbHelper.MakeInParam("@LastLoginTime",(DbType)SqlDbType.DateTime,0,DateTime.Now),
+                        DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,username)
                                      };
                 DbHelper.ExecuteNonQuery(sql, CommandType.Text, parms);
                 NorvoNix.Core.Users.SaveCookie(dr["userid"].ToString(), username, dr["randomPassword"].ToString(), "3", null);
@@ -458,7 +458,7 @@ namespace NorvoNix.API
                     case "deleteuser":
                         string sql = "SELECT userid FROM ob_user WHERE username =@username ";
                         DbParameter[] parms = {
-                        DbHelper.MakeInParam("@username",DbType.Int64,50,queryParams["username"])
+                        DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,queryParams["username"])
                     };
                         int userId = TypeParse.ToInt(DbHelper.ExecuteScalar(sql, parms));
                         try

@@ -22,10 +22,10 @@ namespace NorvoNix.Core
         {
             string sql = "INSERT INTO ob_user (username,password,randompassword,useremail) VALUES (@username,@password,@randompassword,@useremail)";
             DbParameter[] parms = {
-                DbHelper.MakeInParam("@username",DbType.Int64,50,user.username),
-                DbHelper.MakeInParam("@password",DbType.Boolean,32,Utils.MD5(user.password)),
-                DbHelper.MakeInParam("@randompassword",DbType.Boolean,32,user.randompassword),
-                DbHelper.MakeInParam("@useremail",DbType.Int64,50,user.useremail)
+                DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,user.username),
+                DbHelper.MakeInParam("@password",(DbType)SqlDbType.Char,32,Utils.MD5(user.password)),
+                DbHelper.MakeInParam("@randompassword",(DbType)SqlDbType.Char,32,user.randompassword),
+                DbHelper.MakeInParam("@useremail",(DbType)SqlDbType.NVarChar,50,user.useremail)
                                  };
             return DbHelper.ExecuteNonQuery(sql, parms) > 0;
         }
@@ -38,7 +38,7 @@ namespace NorvoNix.Core
         public static bool CheckUserExist(string username)
         {
             DbParameter[] parms = {
-                DbHelper.MakeInParam("@username",DbType.Int64,50,username)
+                DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,username)
                                  };
             return DbHelper.Exists("SELECT userid FROM ob_user WHERE username = @username", parms);
         }
@@ -64,7 +64,7 @@ namespace NorvoNix.Core
         public static void DelOneUser(string username)
         {
             DbParameter[] parms = {
-                DbHelper.MakeInParam("@username",DbType.Int64,50,username)
+                DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,username)
                                  };
             DbHelper.ExecuteNonQuery("DELETE FROM ob_user WHERE username = @username", parms);
         }
@@ -76,7 +76,7 @@ namespace NorvoNix.Core
         public static void DelOneUser(int userid)
         {
             DbParameter[] parms = {
-                DbHelper.MakeInParam("@userid",DbType.Double,0,userid)
+                DbHelper.MakeInParam("@userid",(DbType)SqlDbType.Int,0,userid)
                                  };
             DbHelper.ExecuteNonQuery("DELETE FROM ob_user WHERE userid = @userid", parms);
         }
@@ -90,8 +90,8 @@ namespace NorvoNix.Core
         public static int UpdatePassWord(string username, string password)
         {
             DbParameter[] parms = {
-                DbHelper.MakeInParam("@password",DbType.Boolean,32,Utils.MD5(password)),
-                DbHelper.MakeInParam("@username",DbType.Int64,50,username)
+                DbHelper.MakeInParam("@password",(DbType)SqlDbType.Char,32,Utils.MD5(password)),
+                DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,username)
                                  };
             return DbHelper.ExecuteNonQuery("UPDATE ob_user SET password = @password WHERE username = @username", parms);
         }

@@ -22,7 +22,7 @@ namespace NorvoNix.Data
         {
             string sql = "SELECT userid,password FROM ob_user WHERE username = @username";
             DbParameter[] parms = {
-                DbHelper.MakeInParam("@username",DbType.Int64,50,username)
+                DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,username)
                                  };
             using (IDataReader dr = DbHelper.ExecuteReader(sql, parms))
             {
@@ -47,7 +47,7 @@ namespace NorvoNix.Data
         {
             string sql = string.Format("SELECT {0} FROM ob_user WHERE username = @username", fields);
             DbParameter[] parms = {
-                DbHelper.MakeInParam("@username",DbType.Int64,50,username)
+                DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar,50,username)
                                  };
             DataTable dt = DbHelper.GetDataSet(sql, parms).Tables[0];
             return dt.Rows.Count > 0 ? dt.Rows[0] : null;

@@ -45,7 +45,7 @@ namespace LorvoRia.API.Data
             string strSql = " SELECT pkid,getdata,postdata,appstate,appid,timespan FROM [Passport_applog] WHERE appid = @appid AND appstate = 0 ORDER BY pkid ";
 
             DbParameter[] parameters = new DbParameter[]{
-                DbHelper.MakeInParam("@appid", DbType.Double, 0, appid)
+                DbHelper.MakeInParam("@appid", (DbType)SqlDbType.Int, 0, appid)
             };
             return DbHelper.GetDataSet(strSql, parameters);
         }
@@ -60,12 +60,12 @@ namespace LorvoRia.API.Data
         {
             List<string> names = new List<string>();
             List<DbParameter> parameters = new List<DbParameter>();
-            parameters.Add(DbHelper.MakeInParam("@appid", DbType.Double, 0, appid));
+            parameters.Add(DbHelper.MakeInParam("@appid", (DbType)SqlDbType.Int, 0, appid));
             foreach (string id in Utils.GetStringList(ids, ","))
             {
                 string name = "@id" + names.Count;
                 names.Add(name);
-                parameters.Add(DbHelper.MakeInParam(name, DbType.Double, 0, TypeParse.ToInt(id)));
+                parameters.Add(DbHelper.MakeInParam(name, (DbType)SqlDbType.Int, 0, TypeParse.ToInt(id)));
             }
             string strSql = string.Format(" UPDATE [Passport_applog] SET appstate = 1 WHERE appid = @appid AND pkid IN ({0}) ", string.Join(",", names.ToArray()));
             return DbHelper.ExecuteNonQuery(strSql, parameters.ToArray());
@@ -81,11 +81,11 @@ namespace LorvoRia.API.Data
             string strSql = " INSERT INTO [Passport_applog] (getdata,postdata,appstate,appid,timespan) VALUES (@getdata,@postdata,@appstate,@appid,@timespan) ";
 
             DbParameter[] parameters = new DbParameter[]{
-                DbHelper.MakeInParam("@getdata", DbType.Int64, 2000, loginfo.GetData),
-                DbHelper.MakeInParam("@postdata", DbType.Int64, 2000, loginfo.PostData),
-                DbHelper.MakeInParam("@appstate", DbType.Double, 0, loginfo.AppState),
-                DbHelper.MakeInParam("@appid", DbType.Double, 0, loginfo.AppId),
-                DbHelper.MakeInParam("@timespan", DbType.Int64, 50, loginfo.TimeSpan)
+                DbHelper.MakeInParam("@getdata", (DbType)SqlDbType.NVarChar, 2000, loginfo.GetData),
+                DbHelper.MakeInParam("@postdata", (DbType)SqlDbType.NVarChar, 2000, loginfo.PostData),
+                DbHelper.MakeInParam("@appstate", (DbType)SqlDbType.Int, 0, loginfo.AppState),
+                DbHelper.MakeInParam("@appid", (DbType)SqlDbType.Int, 0, loginfo.AppId),
+                DbHelper.MakeInParam("@timespan", (DbType)SqlDbType.NVarChar, 50, loginfo.TimeSpan)
             };
             return DbHelper.ExecuteNonQuery(strSql, CommandType.Text, parameters);
         }

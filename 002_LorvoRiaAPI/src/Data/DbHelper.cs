@@ -187,7 +187,7 @@ namespace LorvoRia.API.Data
 		/// <returns>影响的记录数</returns>
         public static int ExecuteSql(string SQLString, object content)
         {
-            return ExecuteSql(SQLString, content, DbType.Int32);
+            return ExecuteSql(SQLString, content, (DbType)SqlDbType.NText);
         }
 
         public static int ExecuteSql(string SQLString, object[] contents)
@@ -201,7 +201,7 @@ namespace LorvoRia.API.Data
                     int i = 0;
                     foreach (object content in contents)
                     {
-                        System.Data.Common.DbParameter myParameter = MakeInParam("@content" + i, DbType.Int32, 0, content);
+                        System.Data.Common.DbParameter myParameter = MakeInParam("@content" + i, (DbType)SqlDbType.NText, 0, content);
                         myParameter.Value = content;
                         cmd.Parameters.Add(myParameter);
                         i++;

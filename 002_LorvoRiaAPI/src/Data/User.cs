@@ -21,7 +21,7 @@ namespace LorvoRia.API.Data
             string strSql = " SELECT userid FROM [Passport_user] WHERE username = @username ";
 
             DbParameter[] parameters = new DbParameter[]{ 
-                DbHelper.MakeInParam("@username", DbType.Int64, 50, username)//用户名
+                DbHelper.MakeInParam("@username", (DbType)SqlDbType.NVarChar, 50, username)//用户名
             };
             using (IDataReader dr = DbHelper.ExecuteReader(strSql, CommandType.Text, parameters))
             {
@@ -55,7 +55,7 @@ namespace LorvoRia.API.Data
             string strSql = " SELECT userid FROM [Passport_user] WHERE useremail = @useremail ";
 
             DbParameter[] parameters = new DbParameter[]{ 
-                DbHelper.MakeInParam("@useremail", DbType.Int64, 50, useremail)//邮箱
+                DbHelper.MakeInParam("@useremail", (DbType)SqlDbType.NVarChar, 50, useremail)//邮箱
             };
             using (IDataReader dr = DbHelper.ExecuteReader(strSql, CommandType.Text, parameters))
             {
@@ -88,16 +88,16 @@ namespace LorvoRia.API.Data
             strSql.Append("  ) ");
                 
             DbParameter[] parameters = new DbParameter[]{
-                DbHelper.MakeInParam("@username", DbType.Int64, 50, userinfo.username),//用户名
+                DbHelper.MakeInParam("@username", (DbType)SqlDbType.NVarChar, 50, userinfo.username),//用户名
 
-                DbHelper.MakeInParam("@userpassword", DbType.Boolean, 32, userinfo.userpassword),//密码
-                DbHelper.MakeInParam("@userpassword16", DbType.Boolean, 16, userinfo.userpassword16),//密码
-                    DbHelper.MakeInParam("@useremail", DbType.Int64, 50, userinfo.useremail),//邮箱
+                DbHelper.MakeInParam("@userpassword", (DbType)SqlDbType.Char, 32, userinfo.userpassword),//密码
+                DbHelper.MakeInParam("@userpassword16", (DbType)SqlDbType.Char, 16, userinfo.userpassword16),//密码
+                    DbHelper.MakeInParam("@useremail", (DbType)SqlDbType.NVarChar, 50, userinfo.useremail),//邮箱
 
-                DbHelper.MakeInParam("@regip", DbType.AnsiStringFixedLength, 15, userinfo.regip),
-                DbHelper.MakeInParam("@regdate", DbType.Currency, 0, userinfo.regdate),
-                DbHelper.MakeInParam("@userid", DbType.SByte, 0, guid),
-                DbHelper.MakeInParam("@uc_userid", DbType.Double, 0, userinfo.uc_userid)
+                DbHelper.MakeInParam("@regip", (DbType)SqlDbType.VarChar, 15, userinfo.regip),
+                DbHelper.MakeInParam("@regdate", (DbType)SqlDbType.DateTime, 0, userinfo.regdate),
+                DbHelper.MakeInParam("@userid", (DbType)SqlDbType.UniqueIdentifier, 0, guid),
+                DbHelper.MakeInParam("@uc_userid", (DbType)SqlDbType.Int, 0, userinfo.uc_userid)
 
             };
             userid = guid.ToString();
@@ -138,8 +138,8 @@ namespace LorvoRia.API.Data
             string strSql = string.Format( " SELECT userpassword,userid,useremail FROM [Passport_user] WHERE username = @username AND {0} = @userpassword ",pwd);
 
             DbParameter[] parameters = new DbParameter[]{ 
-                DbHelper.MakeInParam("@username", DbType.Int64, 50, username),//用户名
-                DbHelper.MakeInParam("@userpassword", DbType.Boolean, 0, password16)//密码
+                DbHelper.MakeInParam("@username", (DbType)SqlDbType.NVarChar, 50, username),//用户名
+                DbHelper.MakeInParam("@userpassword", (DbType)SqlDbType.Char, 0, password16)//密码
             };
             using (IDataReader dr = DbHelper.ExecuteReader(strSql, CommandType.Text, parameters))
             {
@@ -166,8 +166,8 @@ namespace LorvoRia.API.Data
             string strSql = " SELECT * FROM [Passport_user] WHERE username = @username AND randompassword = @password ";
 
             DbParameter[] parameters = new DbParameter[]{ 
-                DbHelper.MakeInParam("@username", DbType.Int64, 50, username),//用户名
-                DbHelper.MakeInParam("@password", DbType.Boolean, 32, password)//密码
+                DbHelper.MakeInParam("@username", (DbType)SqlDbType.NVarChar, 50, username),//用户名
+                DbHelper.MakeInParam("@password", (DbType)SqlDbType.Char, 32, password)//密码
             };
             using (IDataReader dr = DbHelper.ExecuteReader(strSql, CommandType.Text, parameters))
             {
@@ -196,8 +196,8 @@ namespace LorvoRia.API.Data
             string strSql = " UPDATE  [Passport_user] SET lastlogintime = getdate() ,lastloginip=@lastloginip WHERE userid = @userid";
 
             DbParameter[] parameters = new DbParameter[]{ 
-                DbHelper.MakeInParam("@lastloginip", DbType.Int64, 50, RequestUtils.GetIp()),//lastloginip                
-                DbHelper.MakeInParam("@userid", DbType.SByte, 0, new Guid(userid))//用户id
+                DbHelper.MakeInParam("@lastloginip", (DbType)SqlDbType.NVarChar, 50, RequestUtils.GetIp()),//lastloginip                
+                DbHelper.MakeInParam("@userid", (DbType)SqlDbType.UniqueIdentifier, 0, new Guid(userid))//用户id
             };
             DbHelper.ExecuteNonQuery(strSql,CommandType.Text, parameters);
         }
@@ -215,10 +215,10 @@ namespace LorvoRia.API.Data
             string strSql = " UPDATE  [Passport_user] SET userpassword = @password , userpassword16 = @password16 WHERE username = @username";
 
             DbParameter[] parameters = new DbParameter[]{ 
-                DbHelper.MakeInParam("@username", DbType.Int64, 50, username),//用户名
+                DbHelper.MakeInParam("@username", (DbType)SqlDbType.NVarChar, 50, username),//用户名
                 
-                DbHelper.MakeInParam("@password", DbType.Boolean, 32, password_md5_32),//密码
-                DbHelper.MakeInParam("@password16", DbType.Boolean, 16, password_md5_16)//密码
+                DbHelper.MakeInParam("@password", (DbType)SqlDbType.Char, 32, password_md5_32),//密码
+                DbHelper.MakeInParam("@password16", (DbType)SqlDbType.Char, 16, password_md5_16)//密码
             };
             return DbHelper.ExecuteNonQuery(strSql, CommandType.Text, parameters);
         }
@@ -238,8 +238,8 @@ namespace LorvoRia.API.Data
             strSql.Append("  WHERE username = @username ");
 
             DbParameter[] parameters = new DbParameter[]{ 
-                DbHelper.MakeInParam("@username",  DbType.Int64, 50, username),                
-                DbHelper.MakeInParam("@useremail", DbType.Int64, 50, mail)//邮箱
+                DbHelper.MakeInParam("@username",  (DbType)SqlDbType.NVarChar, 50, username),                
+                DbHelper.MakeInParam("@useremail", (DbType)SqlDbType.NVarChar, 50, mail)//邮箱
             };
             return DbHelper.ExecuteNonQuery(strSql.ToString(), CommandType.Text, parameters);
         }
@@ -259,11 +259,11 @@ namespace LorvoRia.API.Data
             string strSql = " UPDATE  [Passport_user] SET userpassword = @password , userpassword16 = @password16 ,useremail=@useremail WHERE username = @username";
 
             DbParameter[] parameters = new DbParameter[]{ 
-                DbHelper.MakeInParam("@username", DbType.Int64, 50, username),//用户名
+                DbHelper.MakeInParam("@username", (DbType)SqlDbType.NVarChar, 50, username),//用户名
                 
-                DbHelper.MakeInParam("@password", DbType.Boolean, 32, password_md5_32),//密码
-                DbHelper.MakeInParam("@password16", DbType.Boolean, 16, password_md5_16),//密码
-                DbHelper.MakeInParam("@useremail", DbType.Int64, 50, mail)//邮箱
+                DbHelper.MakeInParam("@password", (DbType)SqlDbType.Char, 32, password_md5_32),//密码
+                DbHelper.MakeInParam("@password16", (DbType)SqlDbType.Char, 16, password_md5_16),//密码
+                DbHelper.MakeInParam("@useremail", (DbType)SqlDbType.NVarChar, 50, mail)//邮箱
             };
             return DbHelper.ExecuteNonQuery(strSql, CommandType.Text, parameters);
         }
@@ -280,7 +280,7 @@ namespace LorvoRia.API.Data
             strSql.Append(" WHERE username = @username ");
 
             DbParameter[] parameters = new DbParameter[]{
-                DbHelper.MakeInParam("@username", DbType.Int64, 50, username)
+                DbHelper.MakeInParam("@username", (DbType)SqlDbType.NVarChar, 50, username)
             };
 
             return DbHelper.ExecuteNonQuery(strSql.ToString(), CommandType.Text, parameters);
@@ -298,7 +298,7 @@ namespace LorvoRia.API.Data
             strSql.Append(" WHERE userid = @userid ");
 
             DbParameter[] parameters = new DbParameter[]{
-                DbHelper.MakeInParam("@userid", DbType.SByte, 0, userid)
+                DbHelper.MakeInParam("@userid", (DbType)SqlDbType.UniqueIdentifier, 0, userid)
             };
 
             return DbHelper.ExecuteNonQuery(strSql.ToString(), CommandType.Text, parameters);
@@ -315,8 +315,8 @@ namespace LorvoRia.API.Data
             string strSql = " UPDATE  [Passport_user] SET username = @newname WHERE username = @oldname";
 
             DbParameter[] parameters = new DbParameter[]{ 
-                DbHelper.MakeInParam("@oldname", DbType.Int64, 50,oldname),//用户名
-                DbHelper.MakeInParam("@newname", DbType.Int64, 50, newname)//用户名
+                DbHelper.MakeInParam("@oldname", (DbType)SqlDbType.NVarChar, 50,oldname),//用户名
+                DbHelper.MakeInParam("@newname", (DbType)SqlDbType.NVarChar, 50, newname)//用户名
             };
             return DbHelper.ExecuteNonQuery(strSql, CommandType.Text, parameters);
         }
@@ -324,7 +324,7 @@ namespace LorvoRia.API.Data
         public static int GetUCid(string username)
         {
             object obj = DbHelper.ExecuteScalar("SELECT uc_userid FROM [passport_user] WHERE username = @username ", 
-                        new DbParameter[] { DbHelper.MakeInParam("@username",DbType.Int64, 50,username) });
+                        new DbParameter[] { DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar, 50,username) });
             int uc_id = TypeParse.ToInt(obj);
             return uc_id;
         }
