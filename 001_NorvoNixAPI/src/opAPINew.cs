@@ -130,8 +130,7 @@ namespace NorvoNix.API
             string q = string.Format("action=updateuserpwd&username={0}&password={1}", Utils.UrlEncode(username), Utils.UrlEncode(password));
 
             string result = GetReturnText(q);
-            int val = TypeParse.ToInt(result);
-            return val;
+            return TypeParse.ToInt(result);
         }
         /// <summary>
         /// 修改密码
@@ -154,8 +153,7 @@ namespace NorvoNix.API
         {
             string q = string.Format("action=deleteuser&username={0}", Utils.UrlEncode(username));
             string result = GetReturnText(q);
-            int val = TypeParse.ToInt(result);
-            return val;
+            return TypeParse.ToInt(result);
         }
         /// <summary>
         /// 获取日志处理信息
@@ -164,8 +162,7 @@ namespace NorvoNix.API
         public DataSet GetAppLog()
         {
             string q = string.Format("action=getapplog");
-            int i = _config.opapitype;
-            if (i == 1)
+            if (_config.opapitype == 1)
             {
                 string result = GetReturnTextByWeb(q);
                 DataSet ds = new DataSet();
@@ -190,8 +187,7 @@ namespace NorvoNix.API
         {
             string q = string.Format("action=updateapplog&ids={0}", ids);
             string result = GetReturnText(q);
-            int val = TypeParse.ToInt(result);
-            return val;
+            return TypeParse.ToInt(result);
         }
         /// <summary>
         /// 删除用户
@@ -213,8 +209,7 @@ namespace NorvoNix.API
         /// <returns></returns>
         private string GetReturnText(string q)
         {
-            int i = _config.opapitype;
-            if (i == 1)
+            if (_config.opapitype == 1)
             {
                 return GetReturnTextByWeb(q);
             }
@@ -288,7 +283,6 @@ namespace NorvoNix.API
         private static string GetHttpRequest(string url, string post)
         {
 
-            bool flag = false;
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
             httpWebRequest.AllowAutoRedirect = true;
             httpWebRequest.UserAgent = HttpContext.Current.Request.UserAgent;
@@ -321,12 +315,7 @@ namespace NorvoNix.API
             try
             {
                 httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                flag = true;
-                if (httpWebResponse.StatusCode != HttpStatusCode.OK)
-                {
-                    flag = false;
-                }
-                if (flag)
+                if (httpWebResponse.StatusCode == HttpStatusCode.OK)
                 {
                     Stream responseStream = httpWebResponse.GetResponseStream();
                     System.IO.StreamReader streamReader = new System.IO.StreamReader(responseStream, System.Text.Encoding.Default);
@@ -416,8 +405,7 @@ namespace NorvoNix.API
         /// <returns></returns>
         private string GetUserNameById(int id)
         {
-            string name = TypeParse.ToString(DbHelper.ExecuteScalar("SELECT username FROM ob_user WHERE userid = " + id));
-            return name;
+            return TypeParse.ToString(DbHelper.ExecuteScalar("SELECT username FROM ob_user WHERE userid = " + id));
         }
         #endregion
         /// <summary>

@@ -55,9 +55,6 @@ namespace LorvoRia.API.Common
             // 打开 Web.config 文件
 
             System.Configuration.Configuration config = System.Web.Configuration.WebConfigurationManager.OpenWebConfiguration("~");
-            int connCount = ConfigurationManager.ConnectionStrings.Count;
-
-            string name = key;
             ConnectionStringSettings newcs = new ConnectionStringSettings(key, value);
             ConnectionStringsSection connectionStrings = config.ConnectionStrings;
             if (connectionStrings.ConnectionStrings[key] != null)

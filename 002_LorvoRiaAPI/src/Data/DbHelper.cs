@@ -86,7 +86,7 @@ namespace LorvoRia.API.Data
                         System.Data.Common.DbCommand cmd = Factory.CreateCommand();
                         for (int n = 0; n < SQLStringList.Count; n++)
                         {
-                            string strsql = SQLStringList[n].ToString();
+                            string strsql = SQLStringList[n];
                             if (strsql.Trim().Length > 1)
                             {
                                 PrepareCommand(cmd, conn, trans, strsql, CommandType.Text, null);
@@ -123,7 +123,7 @@ namespace LorvoRia.API.Data
                         System.Data.Common.DbCommand cmd = Factory.CreateCommand();
                         for (int n = 0; n < SQLStringList.Count; n++)
                         {
-                            string strsql = SQLStringList[n].ToString();
+                            string strsql = SQLStringList[n];
                             if (strsql.Trim().Length > 1)
                             {
                                 PrepareCommand(cmd, conn, trans, strsql, CommandType.Text, cmdParms);
@@ -159,9 +159,7 @@ namespace LorvoRia.API.Data
                         System.Data.Common.DbCommand cmd = Factory.CreateCommand();
                         foreach (KeyValuePair<string, System.Data.Common.DbParameter[]> myDE in SQLStringList)
                         {
-                            string cmdText = myDE.Key.ToString();
-                            System.Data.Common.DbParameter[] cmdParms = (System.Data.Common.DbParameter[])myDE.Value;
-                            PrepareCommand(cmd, conn, trans, cmdText, CommandType.Text, cmdParms);
+                            PrepareCommand(cmd, conn, trans, myDE.Key, CommandType.Text, myDE.Value);
                             cmd.ExecuteNonQuery();
                             cmd.Parameters.Clear();
                         }

@@ -323,10 +323,8 @@ namespace LorvoRia.API.Data
 
         public static int GetUCid(string username)
         {
-            object obj = DbHelper.ExecuteScalar("SELECT uc_userid FROM [passport_user] WHERE username = @username ", 
-                        new DbParameter[] { DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar, 50,username) });
-            int uc_id = TypeParse.ToInt(obj);
-            return uc_id;
+            return TypeParse.ToInt(DbHelper.ExecuteScalar("SELECT uc_userid FROM [passport_user] WHERE username = @username ", 
+                        new DbParameter[] { DbHelper.MakeInParam("@username",(DbType)SqlDbType.NVarChar, 50,username) }));
         }
 
 
