@@ -10,7 +10,7 @@ using NorvoNix.Core;
 using Xunit;
 using SiteUser = NorvoNix.Model.UserInfo;
 
-// Jobs of the running program (./start.sh): app1 in web mode, app2 in DLL mode, both through the passport.
+// The running program (./start.sh): app1 in web mode, app2 in DLL mode, both through the passport.
 public class WebTests
 {
     static string NewName(string prefix)

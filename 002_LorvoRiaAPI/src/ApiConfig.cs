@@ -14,14 +14,14 @@ namespace LorvoRia.API
         {
             ApiConfig api = new ApiConfig();
 
-            XmlDocument apiconfigpath = new XmlDocument();
+            XmlDocument xmldoc = new XmlDocument();
             try
             {
-                apiconfigpath.Load(HttpContext.Current.Server.MapPath("~/api/api.config"));
-                XmlElement xe = apiconfigpath.DocumentElement;
+                xmldoc.Load(HttpContext.Current.Server.MapPath("~/api/api.config"));
+                XmlElement xe = xmldoc.DocumentElement;
 
                 //api 是否开启
-                api.apiEnable = xe.SelectSingleNode("./add[@key='apienable']").SelectSingleNode("./@value").InnerText.Equals("true"); ; 
+                api.apiEnable = xe.SelectSingleNode("./add[@key='apienable']").SelectSingleNode("./@value").InnerText.Equals("true");
 
                 //api 通行密钥
                 api.apiKey = xe.SelectSingleNode("./add[@key='apikey']").SelectSingleNode("./@value").InnerText;
@@ -51,11 +51,11 @@ namespace LorvoRia.API
         {
             ucApiConfig api = new ucApiConfig();
 
-            XmlDocument apiconfigpath = new XmlDocument();
+            XmlDocument xmldoc = new XmlDocument();
             try
             {
-                apiconfigpath.Load(HttpContext.Current.Server.MapPath("~/api/api.config"));
-                XmlElement xe = apiconfigpath.DocumentElement;
+                xmldoc.Load(HttpContext.Current.Server.MapPath("~/api/api.config"));
+                XmlElement xe = xmldoc.DocumentElement;
 
                 //api 文件
                 api.uc_api = xe.SelectSingleNode("./add[@key='uc_api']").SelectSingleNode("./@value").InnerText;

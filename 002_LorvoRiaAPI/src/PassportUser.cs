@@ -41,10 +41,10 @@ namespace LorvoRia.API
                 return _id_result;
             }
 
-            int _email_reslut = this.CheckUserMail(email);
-            if (_email_reslut <= 0)
+            int _email_result = this.CheckUserMail(email);
+            if (_email_result <= 0)
             {
-                return _email_reslut;
+                return _email_result;
             }
             //检查ucenter
             if (null != _ucAPI)
@@ -57,7 +57,7 @@ namespace LorvoRia.API
                 }
                 _uc_userid = _uc_result;
             }
-            string errstring = null;
+            string _userid = null;
             return User.AddUser(new UserInfo()
             {
                 username = username,
@@ -67,7 +67,7 @@ namespace LorvoRia.API
                 regip = LorvoRia.API.Common.RequestUtils.GetIp(),
                 regdate = DateTime.Now,
                 uc_userid = _uc_userid
-            }, out errstring);
+            }, out _userid);
         }
 
         /// <summary>
